@@ -3,9 +3,9 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using GZTW.AyaNova.BLL;
-using GZTW.Data;
-using GZTW.Profile;
+using GARRATO.AyaNova.BLL;
+using GARRATO.Data;
+using GARRATO.Profile;
 
 namespace AyaNovaMove {
     /// <summary>
@@ -129,7 +129,7 @@ namespace AyaNovaMove {
         }
 
         int ReadSchema() {
-            var db = GZTW.Data.GZTWDatabaseFactory.CreateDatabase(_settings);
+            var db = GARRATO.Data.GARRATODatabaseFactory.CreateDatabase(_settings);
             return Convert.ToInt32(db.ExecuteScalar(CommandType.Text, "SELECT ADBSCHEMA FROM AGLOBALEX"));
         }
 
@@ -138,7 +138,7 @@ namespace AyaNovaMove {
         /// with a plain UPDATE, done before the BLL logs in.
         /// </summary>
         void ResetAdministratorLogin() {
-            var db = GZTW.Data.GZTWDatabaseFactory.CreateDatabase(_settings);
+            var db = GARRATO.Data.GARRATODatabaseFactory.CreateDatabase(_settings);
             var sql = db.GetSqlStringCommandWrapper("UPDATE AUSER SET ALOGIN=@Login, APASSWORD=@Password, AACTIVE=@aTrue WHERE AID=@ID");
             // The stored login and password are uppercase hex SHA-256 digests of UTF-8 text, and
             // the password hash is salted with the login. For example, the password column holds

@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 using FirebirdSql.Data.FirebirdClient;
-using GZTW.AyaNova.BLL;
-using GZTW.Profile;
+using GARRATO.AyaNova.BLL;
+using GARRATO.Profile;
 using AyaNova.PlugIn.V8;
 
 namespace AyaNovaMove {
@@ -48,7 +48,7 @@ namespace AyaNovaMove {
                 }
                 copy.Session = new V7Session(copy.Settings, log);
                 copy.Session.Open();
-                var rights = GZTW.AyaNova.BLL.AyaBizUtils.Right(GZTW.AyaNova.BLL.RootObjectTypes.ServerMove);
+                var rights = GARRATO.AyaNova.BLL.AyaBizUtils.Right(GARRATO.AyaNova.BLL.RootObjectTypes.ServerMove);
                 // This check runs after Open, because Right reads from the logged-in business
                 // objects. The value 2 is what this build of them returns for ServerMove.
                 if (rights != 2) throw new ApplicationException("Internal error: the business objects are not the move tool build (rights " + rights + ").");
@@ -82,7 +82,7 @@ namespace AyaNovaMove {
                 copy.Session = new V7Session(copy.Settings, log);
                 copy.Session.Open();
             }
-            var rights = GZTW.AyaNova.BLL.AyaBizUtils.Right(GZTW.AyaNova.BLL.RootObjectTypes.ServerMove);
+            var rights = GARRATO.AyaNova.BLL.AyaBizUtils.Right(GARRATO.AyaNova.BLL.RootObjectTypes.ServerMove);
             if (rights != 2) throw new ApplicationException("Internal error: the business objects are not the move tool build (rights " + rights + ").");
             return copy;
         }

@@ -59,7 +59,7 @@ namespace AyaNovaMove.UI
         public virtual void Entered() { }
         public virtual void NextPressed() { }
 
-        protected void SetButtons(string nextText, bool nextEnabled, bool backEnabled)
+        protected void SetButtons(string nextText, bool nextEnabled = false, bool backEnabled = false)
         {
             NextText = nextText;
             NextEnabled = nextEnabled;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GZTW.AyaNova.BLL;
+using GARRATO.AyaNova.BLL;
 using Newtonsoft.Json.Linq;
 
 namespace AyaNova.PlugIn.V8

@@ -1,5 +1,3 @@
-using AyaMove;
-using AyaNova.Util;
 using FirebirdSql.Data.FirebirdClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -9,7 +7,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using util = AyaMove.util;
 
 namespace AyaNova.PlugIn.V8
 {

@@ -8,13 +8,10 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using GZTW.Profile;
-using GZTW.AyaNova.BLL;
-using GZTW.AyaNova.DAL;
+using GARRATO.Profile;
+using GARRATO.AyaNova.BLL;
 
 
-using db = AyaNova.V7Entities;
-using AyaNova.Entities;
 
 
 using ReverseMarkdown;
@@ -23,7 +20,7 @@ namespace AyaNova.PlugIn.V8
 {
     partial class V8
     {
-        public async Task MigrateGlobalRegionalWIKI(JobProgress progress)
+        public async Task MigrateGlobalRegionalWIKI(ProgressForm progress)
         {
             progress.Append("Export Global / Regional WIKI");
             // Checked before any record is created, so a stopped job leaves nothing half-made in
