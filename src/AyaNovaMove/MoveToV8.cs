@@ -12,11 +12,13 @@ namespace AyaNovaMove
         /// <summary>The database id of the server being moved to, for labelling its queues.</summary>
         public static string ServerDbId { get; internal set; }
 
+        const string LogName = "AyaNova move log.txt";
+
         /// <summary>The export half of the move over a prepared working copy: retire other servers' queues here, record in the file queue's header what every later pass of it must enter, and hand back the file queue (none when the export failed or queued no files).</summary>
         internal static V8 MoveRecords(string server, WorkingCopy working, bool linkedFiles, bool webLinks, bool partNumberCombined, TargetKind target, Action<V8> started, out FileQueueStore store)
         {
             var workFolder = working.WorkFolder;
-            var logFile = Path.Combine(workFolder, "AyaNova move log.txt");
+            var logFile = Path.Combine(workFolder, LogName);
             // Other servers' queues are retired before exporting, so a resume cannot carry queued
             // files into a different server.
             FileQueueStore.RetireOthers(Path.GetDirectoryName(workFolder), workFolder, server, ServerDbId);
@@ -75,6 +77,60 @@ namespace AyaNovaMove
             {
                 ProgressForm.CloseLog();
             }
+        }
+
+        /// <summary>Carry on a move whose files wait, once signed in again: check it is the same AyaNova 8 with the moved records still there, reopen the working copy through AyaNova 7's config.txt (found from v7Folder as V7Config.FindConfigFile finds it), and hand back a new export for the files pass.</summary>
+        internal static V8 Resume(V8SignIn signIn, V8SignIn.Step step, FileQueueStore store, string workFolder, string v7Folder, out TargetKind kind, out WorkingCopy copy)
+        {
+            if (step == V8SignIn.Step.NeedsNewPassword)
+                throw new MoveException("This AyaNova 8's SuperUser still has the password it started with. Set your own in AyaNova 8 in your web browser, then come back.");
+            kind = signIn.Finish();
+            // An empty stored id skips this check, as a zero CheckId skips the next.
+            if (!string.IsNullOrEmpty(store.Data.ServerDbId) && signIn.ServerDbId != store.Data.ServerDbId)
+                throw new MoveException(signIn.Server + " is not the AyaNova 8 the records were moved to.");
+            if (store.Data.CheckId != 0 && !RecordExists(store.Data.CheckAType, store.Data.CheckId))
+                throw new MoveException("AyaNova 8 no longer has the records this move put there (its data was erased since). Start a new move.");
+            var settings = V7Config.FindConfigFile(v7Folder);
+            // The working copy is reopened through AyaNova 7's own settings, so this must
+            // run on the computer the move started on.
+            if (settings == null) throw new MoveException("Couldn't find AyaNova 7's settings (config.txt) on this computer; the files are read through them. Run AyaNova move on the computer the move started on.");
+            copy = WorkingCopy.Reopen(V7Config.Load(settings), workFolder, store, m => { });
+            var export = new V8 { HostedTarget = kind == TargetKind.Hosted };
+            // Carries the earlier not-moved list over, so the final count covers the whole
+            // move, not just this visit.
+            export.AddEarlierNotMoved(store.EarlierNotMoved);
+            return export;
+        }
+
+        /// <summary>The files pass and what follows it: the files reports, then the working copy deleted unless files still wait. discardProblem says why the copy couldn't be deleted (null when it was, or when it is kept).</summary>
+        internal static MoveReport FinishFiles(V8 export, FileQueueStore store, WorkingCopy copy, TargetKind target, out string discardProblem)
+        {
+            MoveFiles(export, store, Path.Combine(copy.WorkFolder, LogName));
+            var report = MoveReport.Write(export, copy.WorkFolder, target, copy.Session.SchemaAtStart, copy.Session.SchemaNow, filesOnly: true);
+            string problem = null;
+            // Files still waiting are read from the copy next time, so it is kept. Discard logs
+            // instead of throwing: a line saying something couldn't be deleted or removed (a
+            // locked file, a SQL Server copy) is the problem.
+            if (store.WaitingCount == 0)
+                copy.Discard(line => { if (line.IndexOf("couldn't", StringComparison.OrdinalIgnoreCase) >= 0) problem = line; });
+            discardProblem = problem;
+            return report;
+        }
+
+        /// <summary>Files started so far in the running files pass.</summary>
+        internal static int FilesStarted()
+        {
+            int wiki, docs;
+            ProgressForm.Counts.TryGetValue(V8.WikiFileKind, out wiki);
+            ProgressForm.Counts.TryGetValue(V8.LinkedDocumentKind, out docs);
+            return wiki + docs;
+        }
+
+        /// <summary>Why a pass stopped, in the reports' words: a SuperUser signed out by a newer sign-in (E2004) is spelled out.</summary>
+        internal static string StopReason(Exception failure)
+        {
+            var reason = V8.SafeReason(failure);
+            return reason.Contains("E2004") ? MoveReport.SignedOut : reason;
         }
 
         /// <summary>Whether a record still exists in the AyaNova 8 being moved to, asked of the server directly.</summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -64,20 +63,14 @@ namespace AyaNovaMove.UI
 			_move.Set(NoticeKind.Plain, "Your move of " + _store.Data.Created.ToString("d MMM yyyy, HH:mm") + ", to " + target,
 				"Records moved. Files: " + left.Count.ToString("N0") + " of " + _store.Data.Files.Count.ToString("N0") + " still to move (" + Scan.Size(left.Sum(f => f.Size)) + ").");
 
-			var form = new TableLayoutPanel
-			{
-				ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-				Margin = new Padding(0, 0, 0, 10), BackColor = Theme.Window, Tag = "natural",
-			};
-			form.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-			form.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-			form.Controls.Add(FieldLabel("Login name"), 0, 0);
+			var form = WherePage.Fields();
+			form.Controls.Add(WherePage.FieldLabel("Login name"), 0, 0);
 			form.Controls.Add(new Label { Text = "superuser", AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 6, 12, 6) }, 1, 0);
-			form.Controls.Add(FieldLabel("Password"), 0, 1);
-			_password = new WherePage.EnterBox { Width = 220, Font = Theme.Body, UseSystemPasswordChar = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 3, 10, 3) };
+			form.Controls.Add(WherePage.FieldLabel("Password"), 0, 1);
+			_password = new WherePage.EnterBox { UseSystemPasswordChar = true };
 			form.Controls.Add(_password, 1, 1);
-			_codeLabel = FieldLabel("Code");
-			_code = new WherePage.EnterBox { Width = 120, Font = Theme.Body, MaxLength = 8, Anchor = AnchorStyles.Left, Margin = new Padding(0, 3, 10, 3) };
+			_codeLabel = WherePage.FieldLabel("Code");
+			_code = new WherePage.EnterBox { Width = 120, MaxLength = 8 };
 			form.Controls.Add(_codeLabel, 0, 2);
 			form.Controls.Add(_code, 1, 2);
 			Body.Controls.Add(form);
@@ -107,16 +100,11 @@ namespace AyaNovaMove.UI
 			Buttons();
 		}
 
-		static Label FieldLabel(string text)
-		{
-			return new Label { Text = text, AutoSize = true, Anchor = AnchorStyles.Left, MinimumSize = new Size(110, 0), Margin = new Padding(0, 6, 12, 6), UseMnemonic = false };
-		}
-
 		void ShowCode(bool show)
 		{
 			_codeLabel.Visible = _code.Visible = show;
 			_codeText.Visible = show;
-			_codeText.Text = show ? "Two-factor sign-in is on: type the 6-digit code from your authenticator app." : "";
+			_codeText.Text = show ? WherePage.CodeHelp : "";
 			if (!show) _code.Text = "";
 		}
 
@@ -177,23 +165,9 @@ namespace AyaNovaMove.UI
 					}
 					if (step == V8SignIn.Step.NeedsCode)
 						return Tuple.Create(signIn, TargetKind.Unknown, (WorkingCopy)null, (V8)null);
-					if (step == V8SignIn.Step.NeedsNewPassword)
-						throw new MoveException("This AyaNova 8's SuperUser still has the password it started with. Set your own in AyaNova 8 in your web browser, then come back.");
-					var kind = signIn.Finish();
-					// An empty stored id skips this check, as a zero CheckId skips the next.
-					if (!string.IsNullOrEmpty(store.Data.ServerDbId) && signIn.ServerDbId != store.Data.ServerDbId)
-						throw new MoveException(signIn.Server + " is not the AyaNova 8 the records were moved to.");
-					if (store.Data.CheckId != 0 && !MoveToV8.RecordExists(store.Data.CheckAType, store.Data.CheckId))
-						throw new MoveException("AyaNova 8 no longer has the records this move put there (its data was erased since). Start a new move.");
-					var settings = V7Config.FindConfigFile(folderArg);
-					// The working copy is reopened through AyaNova 7's own settings, so this must
-					// run on the computer the move started on.
-					if (settings == null) throw new MoveException("Couldn't find AyaNova 7's settings (config.txt) on this computer; the files are read through them. Run AyaNova move on the computer the move started on.");
-					var copy = WorkingCopy.Reopen(V7Config.Load(settings), folder, store, m => { });
-					var export = new V8 { HostedTarget = kind == TargetKind.Hosted };
-					// Carries the earlier not-moved list over, so the final count covers the whole
-					// move, not just this visit.
-					export.AddEarlierNotMoved(store.EarlierNotMoved);
+					TargetKind kind;
+					WorkingCopy copy;
+					var export = MoveToV8.Resume(signIn, step, store, folder, folderArg, out kind, out copy);
 					return Tuple.Create(signIn, kind, copy, export);
 				});
 				needsCode = result.Item3 == null;

@@ -67,7 +67,7 @@ namespace AyaNovaMove.UI
         /// <summary>
         /// Scale factor from the current DPI; for example, at 144 DPI it is 1.5, so PadX is 21.
         /// </summary>
-        private float S => DeviceDpi / 96f;
+        private float S => Theme.Dpi(this) / 96f;
         private int PadX => (int)(14 * S);
         private int PadY => (int)(11 * S);
         /// <summary>

@@ -48,7 +48,7 @@ namespace AyaNovaMove.UI
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             // Sizes are given at 96 DPI and scaled to the control's DPI, for example 38 becomes 57
             // pixels high at 144 DPI.
-            float scale = DeviceDpi / 96f;
+            float scale = Theme.Dpi(this) / 96f;
             int left = (int)(12 * scale);
             int itemHeight = (int)(38 * scale);
             int circle = (int)(22 * scale);

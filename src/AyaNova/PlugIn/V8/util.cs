@@ -118,6 +118,13 @@ namespace AyaNova.PlugIn.V8
         {
             public System.Net.Http.HttpResponseMessage HttpResponse { get; set; }
             public JObject ObjectResponse { get; set; }
+            public bool IsSuccess
+            {
+                get
+                {
+                    return HttpResponse.IsSuccessStatusCode;
+                }
+            }
             public string CompactResponse
             {
                 get
