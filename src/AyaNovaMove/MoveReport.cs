@@ -31,7 +31,7 @@ namespace AyaNovaMove
         public bool Stopped { get; private set; }
 
         /// <summary>Why a failure is, in words a user can act on: a signed-out SuperUser (E2004) is spelled out.</summary>
-        static string Reason(Exception failure)
+        internal static string Reason(Exception failure)
         {
             // E2004 is matched as text within the reason, so a failure is only spelled out as a
             // sign-out when its reason carries that code.
@@ -46,7 +46,9 @@ namespace AyaNovaMove
         /// </summary>
         internal static MoveReport Write(V8 export, string workFolder, TargetKind target, int schemaAtStart, int schemaNow, bool filesOnly = false, V7Reports reports = null)
         {
-            var report = new MoveReport { ReferenceCode = ReferenceFor(workFolder), NotMovedCount = export.NotMoved.Count, Stopped = export.Failure != null,
+            // A files pass reports only on files, though its export may still hold the records pass's list.
+            var notMoved = export.NotMoved.Where(n => !filesOnly || n.Kind == V8.WikiFileKind || n.Kind == V8.LinkedDocumentKind).ToList();
+            var report = new MoveReport { ReferenceCode = ReferenceFor(workFolder), NotMovedCount = notMoved.Count, Stopped = export.Failure != null,
                                           NotMovedFile = Path.Combine(workFolder, filesOnly ? FilesNotMovedName : NotMovedName),
                                           SupportFile = Path.Combine(workFolder, filesOnly ? FilesSupportName : SupportName) };
             var noun = filesOnly ? "The file move" : "The move";
@@ -98,7 +100,7 @@ namespace AyaNovaMove
                     sb.AppendLine("everything in AyaNova 8 with a fresh copy), or fix them in AyaNova 8 afterwards.");
                     sb.AppendLine();
                 }
-                var byProblem = Problems(export);
+                var byProblem = Problems(notMoved);
                 sb.AppendLine("SUMMARY");
                 foreach (var g in byProblem)
                     sb.AppendLine("  " + (g.Key.Kind + ": " + g.Key.Problem).PadRight(70) + g.Count().ToString("N0").PadLeft(8));
@@ -140,7 +142,7 @@ namespace AyaNovaMove
             {
                 support.AppendLine();
                 support.AppendLine("Not moved, by problem:");
-                foreach (var g in Problems(export))
+                foreach (var g in Problems(notMoved))
                 {
                     support.AppendLine();
                     support.AppendLine(g.Key.Kind + ": " + g.Key.Problem + " (" + g.Count().ToString("N0") + ")");
@@ -185,11 +187,11 @@ namespace AyaNovaMove
         }
 
         struct KindProblem { public string Kind; public string Problem; }
-        static List<IGrouping<KindProblem, V8.NotMovedItem>> Problems(V8 export)
+        static List<IGrouping<KindProblem, V8.NotMovedItem>> Problems(List<V8.NotMovedItem> notMoved)
         {
             // A null Problem counts as "", so items with no problem group together. Groups run
             // from largest to smallest, and both reports use this same order.
-            return export.NotMoved.GroupBy(n => new KindProblem { Kind = n.Kind, Problem = n.Problem ?? "" })
+            return notMoved.GroupBy(n => new KindProblem { Kind = n.Kind, Problem = n.Problem ?? "" })
                          .OrderByDescending(g => g.Count()).ToList();
         }
 

@@ -110,9 +110,15 @@ namespace AyaNovaMove
             string problem = null;
             // Files still waiting are read from the copy next time, so it is kept. Discard logs
             // instead of throwing: a line saying something couldn't be deleted or removed (a
-            // locked file, a SQL Server copy) is the problem.
+            // locked file, a SQL Server copy) is the problem, without the "Couldn't delete
+            // <file>: " in front that the page says in its own words.
             if (store.WaitingCount == 0)
-                copy.Discard(line => { if (line.IndexOf("couldn't", StringComparison.OrdinalIgnoreCase) >= 0) problem = line; });
+                copy.Discard(line =>
+                {
+                    if (line.IndexOf("couldn't", StringComparison.OrdinalIgnoreCase) < 0) return;
+                    int at = line.IndexOf(": ", StringComparison.Ordinal);
+                    problem = at < 0 ? line : line.Substring(at + 2);
+                });
             discardProblem = problem;
             return report;
         }
@@ -124,13 +130,6 @@ namespace AyaNovaMove
             ProgressForm.Counts.TryGetValue(V8.WikiFileKind, out wiki);
             ProgressForm.Counts.TryGetValue(V8.LinkedDocumentKind, out docs);
             return wiki + docs;
-        }
-
-        /// <summary>Why a pass stopped, in the reports' words: a SuperUser signed out by a newer sign-in (E2004) is spelled out.</summary>
-        internal static string StopReason(Exception failure)
-        {
-            var reason = V8.SafeReason(failure);
-            return reason.Contains("E2004") ? MoveReport.SignedOut : reason;
         }
 
         /// <summary>Whether a record still exists in the AyaNova 8 being moved to, asked of the server directly.</summary>

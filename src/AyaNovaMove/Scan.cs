@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using System.Text;
 using AyaNova.PlugIn.V8;
 using GARRATO.AyaNova.BLL;
@@ -20,12 +19,6 @@ namespace AyaNovaMove
             public string Label;
             public long Value;
         }
-
-        // The most a hosted AyaNova 8 server accepts in one file.
-        const long HostedFileLimit = 26214400L;
-
-        // The file space a hosted AyaNova 8 server comes with, for all its files together.
-        const long HostedFileSpace = 10L * 1024 * 1024 * 1024;
 
         class Kind
         {
@@ -63,9 +56,6 @@ namespace AyaNovaMove
         const string ItemsLabel = "Work order items";
         const string LinesLabel = "Work order lines (labor, parts, travel)";
 
-        // A kind whose count failed is left out of Records (the pages skip a kind they don't find
-        // there) and named here, so the report can say it wasn't counted.
-        readonly List<string> _notCounted = new List<string>();
         string _copyFile;
         string _workFolder;
 
@@ -105,12 +95,11 @@ namespace AyaNovaMove
             foreach (var kind in Kinds)
             {
                 var sql = "SELECT COUNT(*) FROM " + kind.Table + (kind.Type == null ? "" : " WHERE AWORKORDERTYPE = @Type");
-                var value = scan.CountOrNull(db, kind.Label, sql, kind.Type, progress);
-                if (value != null) scan.Records.Add(new Count { Label = kind.Label, Value = value.Value });
+                scan.Records.Add(new Count { Label = kind.Label, Value = CountOf(db, sql, kind.Type) });
             }
-            scan.WorkOrderItems = scan.CountOrNull(db, ItemsLabel, "SELECT COUNT(*) FROM AWORKORDERITEM", null, progress) ?? 0;
+            scan.WorkOrderItems = CountOf(db, "SELECT COUNT(*) FROM AWORKORDERITEM", null);
             foreach (var table in new[] { "AWORKORDERITEMLABOR", "AWORKORDERITEMPART", "AWORKORDERITEMTRAVEL" })
-                scan.WorkOrderLines += scan.CountOrNull(db, LinesLabel, "SELECT COUNT(*) FROM " + table, null, progress) ?? 0;
+                scan.WorkOrderLines += CountOf(db, "SELECT COUNT(*) FROM " + table, null);
 
             progress("Counting the wiki files...");
             // Summed as BIGINT: SQL Server sums an INTEGER column as one, which overflows past 2 GB.
@@ -118,7 +107,7 @@ namespace AyaNovaMove
             scan.WikiFiles = Convert.ToInt64(files[0]);
             scan.WikiFileBytes = files[1] == DBNull.Value ? 0 : Convert.ToInt64(files[1]);
             var large = db.GetSqlStringCommandWrapper("SELECT ANAME FROM AFILE WHERE AFILESIZE > @Limit ORDER BY ANAME");
-            large.AddInParameter("@Limit", DbType.Int64, HostedFileLimit);
+            large.AddInParameter("@Limit", DbType.Int64, V8.HostedFileLimit);
             foreach (DataRow row in db.ExecuteDataSet(large).Tables[0].Rows)
                 scan.WikiFilesTooLarge.Add(Convert.ToString(row[0]));
 
@@ -138,7 +127,7 @@ namespace AyaNovaMove
                     case V8.DocLinkKind.File:
                         scan.AssignedDocFilesFound++;
                         scan.AssignedDocFileBytes += size;
-                        if (size > HostedFileLimit) scan.AssignedDocsTooLarge.Add(url);
+                        if (size > V8.HostedFileLimit) scan.AssignedDocsTooLarge.Add(url);
                         break;
                     case V8.DocLinkKind.Missing:
                         scan.AssignedDocsMissing.Add(url);
@@ -157,22 +146,11 @@ namespace AyaNovaMove
             return scan;
         }
 
-        // A count that fails (a table this database lacks, say) gives null and a progress line
-        // rather than ending the scan: the counts only inform the pages.
-        long? CountOrNull(GARRATODatabase db, string label, string sql, WorkorderTypes? type, Action<string> progress)
+        static long CountOf(GARRATODatabase db, string sql, WorkorderTypes? type)
         {
-            try
-            {
-                var command = db.GetSqlStringCommandWrapper(sql);
-                if (type != null) command.AddInParameter("@Type", DbType.Int32, (int)type.Value);
-                return Convert.ToInt64(db.ExecuteScalar(command));
-            }
-            catch (Exception e)
-            {
-                _notCounted.Add(label);
-                progress("Couldn't count the " + label.ToLowerInvariant() + ": " + e.Message);
-                return null;
-            }
+            var command = db.GetSqlStringCommandWrapper(sql);
+            if (type != null) command.AddInParameter("@Type", DbType.Int32, (int)type.Value);
+            return Convert.ToInt64(db.ExecuteScalar(command));
         }
 
         // For example "512 bytes", "1.5 KB", "12.3 MB", "250 MB", "25 GB".
@@ -193,12 +171,11 @@ namespace AyaNovaMove
             return value.ToString(value < 100 ? "0.#" : "N0") + " " + units[unit];
         }
 
-        // Whether this much in files fits the file space a hosted server comes with.
+        // What this much in files takes on a hosted server: its plan's file space, and the most it
+        // takes in one file.
         public static string HostedFit(long bytes)
         {
-            return bytes <= HostedFileSpace
-                ? "fits in the " + Size(HostedFileSpace) + " of file space a hosted server comes with."
-                : "more than the " + Size(HostedFileSpace) + " of file space a hosted server comes with; ask us for more space before you move.";
+            return Size(bytes) + " of the file space in your plan, each file at most " + Size(V8.HostedFileLimit) + ".";
         }
 
         public string ToText(V7Config config, TargetKind target)
@@ -213,18 +190,15 @@ namespace AyaNovaMove
             sb.AppendLine();
 
             sb.AppendLine("RECORDS");
-            foreach (var kind in Kinds)
-            {
-                var count = Records.FirstOrDefault(r => r.Label == kind.Label);
-                sb.AppendLine(Line(kind.Label, count == null ? (long?)null : count.Value));
-            }
-            sb.AppendLine(Line(ItemsLabel, _notCounted.Contains(ItemsLabel) ? (long?)null : WorkOrderItems));
-            sb.AppendLine(Line(LinesLabel, _notCounted.Contains(LinesLabel) ? (long?)null : WorkOrderLines));
+            foreach (var count in Records)
+                sb.AppendLine(Line(count.Label, count.Value));
+            sb.AppendLine(Line(ItemsLabel, WorkOrderItems));
+            sb.AppendLine(Line(LinesLabel, WorkOrderLines));
             sb.AppendLine();
 
             sb.AppendLine("WIKI FILES (kept in the AyaNova database)");
             sb.AppendLine("  " + WikiFiles.ToString("N0") + (WikiFiles == 1 ? " file, " : " files, ") + Size(WikiFileBytes));
-            List("Larger than " + Size(HostedFileLimit) + ", the most a hosted AyaNova server accepts in one file", WikiFilesTooLarge, sb);
+            List("Larger than " + Size(V8.HostedFileLimit) + ", the most a hosted AyaNova server accepts in one file", WikiFilesTooLarge, sb);
             sb.AppendLine();
 
             sb.AppendLine("LINKED DOCUMENTS");
@@ -234,7 +208,7 @@ namespace AyaNovaMove
             sb.AppendLine(Line("Folders", AssignedDocFolderLinks));
             sb.AppendLine(Line("Files not found", AssignedDocsMissing.Count));
             List("Not found from this computer (a drive letter or share may be missing here)", AssignedDocsMissing, sb);
-            List("Larger than " + Size(HostedFileLimit) + ", the most a hosted AyaNova server accepts in one file", AssignedDocsTooLarge, sb);
+            List("Larger than " + Size(V8.HostedFileLimit) + ", the most a hosted AyaNova server accepts in one file", AssignedDocsTooLarge, sb);
             sb.AppendLine();
 
             if (target == TargetKind.Hosted)
@@ -250,9 +224,9 @@ namespace AyaNovaMove
             return sb.ToString();
         }
 
-        static string Line(string label, long? value)
+        static string Line(string label, long value)
         {
-            return "  " + label.PadRight(44) + (value == null ? "couldn't be counted" : value.Value.ToString("N0").PadLeft(10));
+            return "  " + label.PadRight(44) + value.ToString("N0").PadLeft(10);
         }
 
         static void List(string heading, List<string> items, StringBuilder sb)

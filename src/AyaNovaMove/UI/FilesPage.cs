@@ -180,7 +180,7 @@ namespace AyaNovaMove.UI
 			_leaveOpen.Visible = false;
 			_stop.Visible = false;
 			string reason = problem != null ? PageHelp.Plain(problem)
-				: export.Failure != null && !_stopPressed ? MoveToV8.StopReason(export.Failure) : null;
+				: export.Failure != null && !_stopPressed ? MoveReport.Reason(export.Failure) : null;
 			_result.Set(NoticeKind.Warning,
 				(_stopPressed ? "Stopped: " : "The file move stopped: ") + PageHelp.Count(store.WaitingCount, "file", "files") + " still to move",
 				reason,

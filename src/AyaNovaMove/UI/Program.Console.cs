@@ -97,7 +97,7 @@ namespace AyaNovaMove.UI
 
 			if (store.WaitingCount > 0)
 			{
-				Console.WriteLine("The file move stopped: " + MoveToV8.StopReason(export.Failure));
+				Console.WriteLine("The file move stopped: " + MoveReport.Reason(export.Failure));
 				Console.WriteLine(PageHelp.Count(store.WaitingCount, "file", "files") + " still to move: run the same command again to carry on. The working copy is kept until then.");
 				Console.WriteLine("The report: " + report.NotMovedFile);
 				return 1;
