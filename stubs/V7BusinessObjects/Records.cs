@@ -9,10 +9,37 @@ using System.IO;
 
 namespace GARRATO.AyaNova.BLL
 {
-    public class Part
+    // What a part and a loan item both carry: their linked documents, who made and last changed
+    // them and when, and their custom field values.
+    public abstract class BizRecord
     {
         string[] _custom;
 
+        public AssignedDocs Docs { get; private set; }
+        public Guid Creator { get; private set; }
+        public Guid Modifier { get; private set; }
+        public string Created { get; private set; }
+        public string Modified { get; private set; }
+
+        protected void ReadShared(DataRow row, RootObjectTypes type, Guid id)
+        {
+            Docs = AssignedDocs.Of(type, id);
+            Creator = Db.Id(row["ACREATOR"]);
+            Modifier = Db.Id(row["AMODIFIER"]);
+            Created = Db.When(row["ACREATED"]);
+            Modified = Db.When(row["AMODIFIED"]);
+            _custom = Db.Custom(row);
+        }
+
+        // number: 0 to 9, the ACUSTOMn column
+        public string GetCustomFieldValue(int number)
+        {
+            return _custom[number];
+        }
+    }
+
+    public class Part : BizRecord
+    {
         public Guid ID { get; private set; }
         public string PartNumber { get; private set; }
         public string Name { get; private set; }
@@ -29,16 +56,11 @@ namespace GARRATO.AyaNova.BLL
         public Guid PartCategoryID { get; private set; }
         public bool Active { get; private set; }
         public string Notes { get; private set; }
-        public AssignedDocs Docs { get; private set; }
-        public Guid Creator { get; private set; }
-        public Guid Modifier { get; private set; }
-        public string Created { get; private set; }
-        public string Modified { get; private set; }
 
         public static Part GetItem(Guid id)
         {
             var row = Db.Row("SELECT * FROM APART WHERE AID = @P0", "part", id);
-            return new Part
+            var part = new Part
             {
                 ID = Db.Id(row["AID"]),
                 PartNumber = Db.Text(row["APARTNUMBER"]),
@@ -56,26 +78,14 @@ namespace GARRATO.AyaNova.BLL
                 PartCategoryID = Db.Id(row["APARTCATEGORYID"]),
                 Active = Db.Bool(row["AACTIVE"]),
                 Notes = Db.Text(row["ANOTES"]),
-                Docs = AssignedDocs.Of(RootObjectTypes.Part, id),
-                Creator = Db.Id(row["ACREATOR"]),
-                Modifier = Db.Id(row["AMODIFIER"]),
-                Created = Db.When(row["ACREATED"]),
-                Modified = Db.When(row["AMODIFIED"]),
-                _custom = Db.Custom(row)
             };
-        }
-
-        // number: 0 to 9, the ACUSTOMn column
-        public string GetCustomFieldValue(int number)
-        {
-            return _custom[number];
+            part.ReadShared(row, RootObjectTypes.Part, id);
+            return part;
         }
     }
 
-    public class LoanItem
+    public class LoanItem : BizRecord
     {
-        string[] _custom;
-
         public Guid ID { get; private set; }
         public string Name { get; private set; }
         public bool Active { get; private set; }
@@ -88,16 +98,11 @@ namespace GARRATO.AyaNova.BLL
         public decimal RateMonth { get; private set; }
         public decimal RateYear { get; private set; }
         public Guid RegionID { get; private set; }
-        public AssignedDocs Docs { get; private set; }
-        public Guid Creator { get; private set; }
-        public Guid Modifier { get; private set; }
-        public string Created { get; private set; }
-        public string Modified { get; private set; }
 
         public static LoanItem GetItem(Guid id)
         {
             var row = Db.Row("SELECT * FROM ALOANITEM WHERE AID = @P0", "loan item", id);
-            return new LoanItem
+            var item = new LoanItem
             {
                 ID = Db.Id(row["AID"]),
                 Name = Db.Text(row["ANAME"]),
@@ -111,19 +116,9 @@ namespace GARRATO.AyaNova.BLL
                 RateMonth = Db.Money(row["ARATEMONTH"]),
                 RateYear = Db.Money(row["ARATEYEAR"]),
                 RegionID = Db.Id(row["AREGIONID"]),
-                Docs = AssignedDocs.Of(RootObjectTypes.LoanItem, id),
-                Creator = Db.Id(row["ACREATOR"]),
-                Modifier = Db.Id(row["AMODIFIER"]),
-                Created = Db.When(row["ACREATED"]),
-                Modified = Db.When(row["AMODIFIED"]),
-                _custom = Db.Custom(row)
             };
-        }
-
-        // number: 0 to 9, the ACUSTOMn column
-        public string GetCustomFieldValue(int number)
-        {
-            return _custom[number];
+            item.ReadShared(row, RootObjectTypes.LoanItem, id);
+            return item;
         }
     }
 

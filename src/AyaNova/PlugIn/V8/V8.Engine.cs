@@ -348,22 +348,12 @@ namespace AyaNova.PlugIn.V8
             return numbers;
         }
 
-        private string CustomFieldData(LoanItem item, List<int> fieldNumbers)
-        {
-            return CustomFieldData(item.GetCustomFieldValue, fieldNumbers);
-        }
-
-        private string CustomFieldData(Part item, List<int> fieldNumbers)
-        {
-            return CustomFieldData(item.GetCustomFieldValue, fieldNumbers);
-        }
-
         //The record's custom field values as AyaNova 8 keeps them: a JSON text {"c1":"value",...}
-        private static string CustomFieldData(Func<int, string> value, List<int> fieldNumbers)
+        private static string CustomFieldData(BizRecord item, List<int> fieldNumbers)
         {
             var data = new JObject();
             foreach (int n in fieldNumbers)
-                data[CustomFieldKey(n)] = value(n);
+                data[CustomFieldKey(n)] = item.GetCustomFieldValue(n);
             return data.ToString(Formatting.None);
         }
 
