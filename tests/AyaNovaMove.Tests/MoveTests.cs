@@ -79,5 +79,36 @@ namespace AyaNovaMove.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void AStopEndsTheRecordsPassAndTheReportSaysSo()
+        {
+            string address;
+            var server = Env.Server(out address, "--password", Env.Password);
+            var copy = Env.Copy(Env.Sample);
+            try
+            {
+                TargetKind target;
+                var signIn = Env.SignIn(address, Env.Password, out target);
+                FileQueueStore store = null;
+                var pass = System.Threading.Tasks.Task.Run(() => MoveToV8.MoveRecords(signIn.Server, copy, true, true, true, target, null, out store));
+                // Stop as the window does, as soon as the pass is running (it is still erasing v8).
+                while (ProgressForm.Current == null) { }
+                ProgressForm.Current.KeepGoing = false;
+                var export = pass.Result;
+
+                Assert.IsType<MoveStoppedException>(export.Failure);
+                Assert.Null(store);
+                Assert.Empty(Env.List("loan-unit"));
+                var report = MoveReport.Write(export, copy.WorkFolder, target, 3, 3);
+                Assert.True(report.Stopped);
+                Assert.Contains("The move STOPPED before it finished: stopped by the user.", File.ReadAllText(report.NotMovedFile));
+            }
+            finally
+            {
+                copy.Discard(s => { });
+                server.Stop();
+            }
+        }
     }
 }
