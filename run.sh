@@ -7,11 +7,10 @@
 # V8 options go to the v8 stand-in: --hosted, --tfa CODE, --password PW, --lcr.
 set -euo pipefail
 cd "$(dirname "$0")"
-export PATH="$HOME/.dotnet:$PATH"
 DOTNET_CLI_TELEMETRY_OPTOUT=1; export DOTNET_CLI_TELEMETRY_OPTOUT
 
 install() {
-    local packages="mono-devel mono-runtime libmono-system-windows-forms4.0-cil xvfb firebird3.0-server-core libfbclient2 firebird3.0-utils curl ca-certificates"
+    local packages="mono-devel mono-runtime libmono-system-windows-forms4.0-cil xvfb firebird3.0-server-core libfbclient2 firebird3.0-utils"
     if ! dpkg -s $packages >/dev/null 2>&1; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
@@ -21,7 +20,8 @@ install() {
     client=$(find /usr/lib -name libfbclient.so.2 | head -n 1)
     ln -sf libfbclient.so.2 "$(dirname "$client")/libfbembed.so"
     if ! command -v dotnet >/dev/null; then
-        curl -sSL https://dot.net/v1/dotnet-install.sh | bash -s -- --channel 10.0 --install-dir "$HOME/.dotnet" >/dev/null
+        echo "dotnet (the .NET SDK) is missing: these machines come with it; install it, then run this again." >&2
+        exit 1
     fi
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for the AyaNova 8 server: keeps every record in memory and answers the api/v8/ routes
-// the move calls (contract section 3), over an HttpListener on 127.0.0.1.
+// the move calls, over an HttpListener on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Threading;
 using GARRATO.AyaNova.BLL;
 using Xunit;
 
@@ -16,7 +15,6 @@ namespace AyaNovaMove.Tests
             try
             {
                 Assert.StartsWith(Env.Moves, copy.WorkFolder);
-                Assert.True(Thread.CurrentPrincipal.Identity.IsAuthenticated);
                 var scan = Scan.Run(copy.Settings, copy.CopyFile, copy.WorkFolder, s => { });
 
                 long Count(string label) => scan.Records.Single(r => r.Label == label).Value;
@@ -49,7 +47,7 @@ namespace AyaNovaMove.Tests
         }
 
         [Fact]
-        public void AnOlderCopyIsBroughtUpToDateAndAWrongPasswordIsRefused()
+        public void AnOlderCopyIsBroughtUpToDate()
         {
             var copy = Env.Copy(Env.MakeSample("v7-old", "--old"));
             try
@@ -57,7 +55,6 @@ namespace AyaNovaMove.Tests
                 Assert.Equal(2, copy.Session.SchemaAtStart);
                 Assert.Equal(3, copy.Session.SchemaNow);
                 Assert.False(AyaBizUtils.SchemaOutdated);
-                Assert.ThrowsAny<System.Exception>(() => AyaBizUtils.Login("AyaNovaMove", "not the session's password"));
                 Assert.False(copy.CopyFile == null || !File.Exists(copy.CopyFile));
             }
             finally

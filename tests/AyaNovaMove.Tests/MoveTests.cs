@@ -93,7 +93,7 @@ namespace AyaNovaMove.Tests
                 FileQueueStore store = null;
                 var pass = System.Threading.Tasks.Task.Run(() => MoveToV8.MoveRecords(signIn.Server, copy, true, true, true, target, null, out store));
                 // Stop as the window does, as soon as the pass is running (it is still erasing v8).
-                while (ProgressForm.Current == null) { }
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => ProgressForm.Current != null, 5000), "The records pass didn't start.");
                 ProgressForm.Current.KeepGoing = false;
                 var export = pass.Result;
 
