@@ -388,7 +388,7 @@ namespace AyaNovaMove
             if (colon > 0 && colon < 4) d = d.Substring(colon + 1);     // protocol prefix
             // For "tcp:host\inst,1433" this leaves "host": the instance after the backslash and
             // the port after the comma are both dropped.
-            d = d.Split('\\', ',')[0].Trim();                           // instance, port
+            d = d.TrimStart('\\').Split('\\', ',')[0].Trim();           // "np:\\host\pipe\...", instance, port
             // An empty data source, "." and "(local)" all name this computer.
             if (d == "" || d == "." || d.Equals("(local)", StringComparison.OrdinalIgnoreCase)) return "localhost";
             return d;

@@ -91,16 +91,29 @@ namespace AyaNovaMoveLauncher
             // The marker is written last inside staging, so a version folder holding unpacked.txt
             // was fully extracted; a folder without it is treated as incomplete.
             File.WriteAllText(Path.Combine(staging, "unpacked.txt"), "Unpacked by AyaNovaMove.exe " + DateTime.Now.ToString("s") + "\r\n", Encoding.UTF8);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);                                 // tidying up an aborted earlier attempt
+            if (Directory.Exists(dir) && !File.Exists(Path.Combine(dir, "unpacked.txt"))) Directory.Delete(dir, true);   // tidying up an aborted earlier attempt
             // The move publishes the finished folder in one step; the marker check above never
-            // sees a half-extracted version.
-            Directory.Move(staging, dir);
+            // sees a half-extracted version. Where another launcher published this version
+            // meanwhile, its folder is used and this staging dropped.
+            try { Directory.Move(staging, dir); }
+            catch (IOException) when (File.Exists(Path.Combine(dir, "unpacked.txt"))) { Directory.Delete(staging, true); }
 
             // Deletion failures are swallowed, so a folder whose files are still held open by
-            // another running copy simply survives until a later launch.
+            // another running copy simply survives until a later launch; so does the staging
+            // folder of another launcher still extracting.
             foreach (string other in Directory.GetDirectories(root))                                // other versions' folders, once they're no longer in use
-                if (!string.Equals(other, dir, StringComparison.OrdinalIgnoreCase)) { try { Directory.Delete(other, true); } catch { } }
+                if (!string.Equals(other, dir, StringComparison.OrdinalIgnoreCase) && !StillUnpacking(other)) { try { Directory.Delete(other, true); } catch { } }
             return dir;
+        }
+
+        /// <summary>Whether a folder is another launcher's staging folder (named with its process id) and that launcher still runs.</summary>
+        private static bool StillUnpacking(string folder)
+        {
+            string name = Path.GetFileName(folder);
+            int id, at = name.IndexOf(".unpacking-", StringComparison.Ordinal);
+            if (at < 0 || !int.TryParse(name.Substring(at + ".unpacking-".Length), out id)) return false;
+            try { using (Process.GetProcessById(id)) return true; }
+            catch (ArgumentException) { return false; }
         }
 
         /// <summary>Windows' rules for turning an argument list into a command line.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using AyaNova.PlugIn.V8;
@@ -23,6 +24,9 @@ namespace AyaNovaMove.Tests
             if (Directory.Exists(programs)) Directory.Delete(programs, true);
             var stale = Path.Combine(programs, "0000000000000000");
             Directory.CreateDirectory(stale);
+            // Another launcher still running (this process), extracting into its staging folder.
+            var unpacking = Path.Combine(programs, "0000000000000000.unpacking-" + Process.GetCurrentProcess().Id);
+            Directory.CreateDirectory(unpacking);
             try
             {
                 TargetKind target;
@@ -46,6 +50,8 @@ namespace AyaNovaMove.Tests
                 Assert.True(File.Exists(Path.Combine(copy.WorkFolder, MoveReport.FilesNotMovedName)));
                 // The launcher unpacked its program into a folder of this version and tidied the older one away.
                 Assert.False(Directory.Exists(stale));
+                Assert.True(Directory.Exists(unpacking));
+                Directory.Delete(unpacking);
                 Assert.True(File.Exists(Path.Combine(Assert.Single(Directory.GetDirectories(programs)), "unpacked.txt")));
             }
             finally

@@ -37,7 +37,9 @@ namespace AyaNovaMove.UI
 				foreach (var dir in Directory.GetDirectories(root).OrderByDescending(d => Path.GetFileName(d), StringComparer.Ordinal))
 				{
 					if (!FileQueueStore.Exists(dir)) continue;
-					var st = FileQueueStore.Load(dir);
+					FileQueueStore st;
+					try { st = FileQueueStore.Load(dir); }
+					catch { continue; }   // a damaged store: an older move may still have files waiting
 					if (st.Data.Files.Any(f => !st.IsFinished(f.N))) return dir;
 				}
 			}

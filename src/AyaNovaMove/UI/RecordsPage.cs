@@ -315,11 +315,11 @@ namespace AyaNovaMove.UI
                 int count;
                 if (counts.TryGetValue(t.Key, out count)) made += Math.Min(count, t.Value);
             }
-            // Item and line counts are summed across every kind whose name ends in " item" or "
-            // line", then capped together at the line total, because the scan gives only those two
-            // figures for work orders.
+            // Item and line counts are summed across every kind, other than the counted ones above,
+            // whose name ends in " item" or " line", then capped together at the line total,
+            // because the scan gives only those two figures for work orders.
             long lineMade = System.Linq.Enumerable.Sum(
-                counts.Where(c => c.Key.EndsWith(" item") || c.Key.EndsWith(" line")), c => (long)c.Value);
+                counts.Where(c => !Counted.ContainsKey(c.Key) && (c.Key.EndsWith(" item") || c.Key.EndsWith(" line"))), c => (long)c.Value);
             made += Math.Min(lineMade, _lineTotal);
 
             // Tenths of a percent: the bar runs 0 to 1000, so 377,170 made of 567,457 shows as

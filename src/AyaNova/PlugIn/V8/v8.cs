@@ -72,6 +72,7 @@ namespace AyaNova.PlugIn.V8
             progress.SubOp("Regional WIKI checks");
             foreach (RegionList.RegionListInfo rr in RegionIDList)
             {
+                if (!progress.KeepGoing) return;
                 // The region's ID is used as the wiki owner ID, the same one the holding user is
                 // mapped to below.
                 if (WikiPage.HasWiki(rr.LT_Region_Label_Name.Value))
