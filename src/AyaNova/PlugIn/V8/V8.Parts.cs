@@ -22,16 +22,16 @@ namespace AyaNova.PlugIn.V8
             progress.Op("Start Parts export");
             progress.SubOp("");
             string objectName = "Part";
-            string plural = "Part";
+            string partUDFAyaType = "Part";
             var customfieldData = ObjectHasCustomFieldDataToExport(objectName);
             bool exportHasCustomFieldData = customfieldData != null;
             //export work
-            var customFieldFieldIds = await ExportCustomFieldSchema(customfieldData, objectName, plural);
+            var customFieldFieldIds = await ExportCustomFieldSchema(customfieldData, objectName, partUDFAyaType);
             //Export
-            var poco = PartPickList.GetAllParts();
-            progress.Append($"Exporting {poco.Count} {objectName}s");
+            var partList = PartPickList.GetAllParts();
+            progress.Append($"Exporting {partList.Count} {objectName}s");
             var unitOfMeasureList = UnitOfMeasurePickList.GetList(false);
-            foreach (PartPickList.PartPickListInfo item in poco)
+            foreach (PartPickList.PartPickListInfo item in partList)
             {
                 if (!progress.KeepGoing) return;
                 try
@@ -44,13 +44,13 @@ namespace AyaNova.PlugIn.V8
 
                     // The pick list only supplies IDs, so the full record is loaded here for the
                     // fields below.
-                    Part pocoDetail = Part.GetItem(item.ID);
-                    TypeAndID pocoTypeAndID = new TypeAndID(RootObjectTypes.Part, pocoDetail.ID);
+                    Part v7part = Part.GetItem(item.ID);
+                    TypeAndID partTypeAndID = new TypeAndID(RootObjectTypes.Part, v7part.ID);
 
-                    dynamic v8subItem = new JObject();
+                    dynamic v8part = new JObject();
 
                     //Blank part number or name is not allowed, and duplicates are not allowed
-                    if (IsDuplicatev7v8IdMapItem(pocoDetail.ID, pocoDetail.PartNumber, progress))
+                    if (IsDuplicatev7v8IdMapItem(v7part.ID, v7part.PartNumber, progress))
                         continue;
 
                     // When combined, the name becomes "number name", or just the number if the
@@ -58,112 +58,112 @@ namespace AyaNova.PlugIn.V8
                     // description.
                     if (PartNumberNameCombined)
                     {
-                        if (string.IsNullOrWhiteSpace(pocoDetail.Name))
+                        if (string.IsNullOrWhiteSpace(v7part.Name))
                         {
-                            v8subItem.name = GetUniqueName(pocoDetail.PartNumber);
+                            v8part.name = GetUniqueName(v7part.PartNumber);
                         }
                         else
                         {
-                            v8subItem.name = GetUniqueName(pocoDetail.PartNumber + " " + pocoDetail.Name);
+                            v8part.name = GetUniqueName(v7part.PartNumber + " " + v7part.Name);
                         }
                     }
                     else
                     {
-                        v8subItem.name = GetUniqueName(pocoDetail.PartNumber);
-                        v8subItem.description = pocoDetail.Name;
+                        v8part.name = GetUniqueName(v7part.PartNumber);
+                        v8part.description = v7part.Name;
                     }
 
                     //V7 allowed blank part number and name, so if that's the case then make one
-                    if (string.IsNullOrWhiteSpace(v8subItem.name.ToString()))
-                        v8subItem.name = GetUniqueName("No name Part");
+                    if (string.IsNullOrWhiteSpace(v8part.name.ToString()))
+                        v8part.name = GetUniqueName("No name Part");
 
 
                     progress.SubOp("");
-                    progress.Op(objectName + " " + v8subItem.partNumber + " " + v8subItem.name);
+                    progress.Op(objectName + " " + v8part.partNumber + " " + v8part.name);
                     // Vendor links must be mapped to new IDs, so vendors have to be exported
                     // before parts; an unmapped or empty vendor becomes null instead of failing.
-                    v8subItem.manufacturerId = await Getv7v8IdMapNullOk(pocoDetail.ManufacturerID, RootObjectTypes.Vendor);
-                    v8subItem.manufacturerNumber = pocoDetail.ManufacturerNumber;
-                    v8subItem.wholeSalerId = await Getv7v8IdMapNullOk(pocoDetail.WholesalerID, RootObjectTypes.Vendor);
-                    v8subItem.wholeSalerNumber = pocoDetail.WholesalerNumber;
-                    v8subItem.alternativeWholeSalerId = await Getv7v8IdMapNullOk(pocoDetail.AlternativeWholesalerID, RootObjectTypes.Vendor);
-                    v8subItem.alternativeWholeSalerNumber = pocoDetail.AlternativeWholesalerNumber;
-                    v8subItem.cost = pocoDetail.Cost;
-                    v8subItem.retail = pocoDetail.Retail;
-                    v8subItem.uPC = pocoDetail.UPC;
+                    v8part.manufacturerId = await Getv7v8IdMapNullOk(v7part.ManufacturerID, RootObjectTypes.Vendor);
+                    v8part.manufacturerNumber = v7part.ManufacturerNumber;
+                    v8part.wholeSalerId = await Getv7v8IdMapNullOk(v7part.WholesalerID, RootObjectTypes.Vendor);
+                    v8part.wholeSalerNumber = v7part.WholesalerNumber;
+                    v8part.alternativeWholeSalerId = await Getv7v8IdMapNullOk(v7part.AlternativeWholesalerID, RootObjectTypes.Vendor);
+                    v8part.alternativeWholeSalerNumber = v7part.AlternativeWholesalerNumber;
+                    v8part.cost = v7part.Cost;
+                    v8part.retail = v7part.Retail;
+                    v8part.uPC = v7part.UPC;
                     //unit of measure lookup name
-                    if (pocoDetail.UnitOfMeasureID != Guid.Empty)
+                    if (v7part.UnitOfMeasureID != Guid.Empty)
                     {
                         // A unit of measure that is no longer in the list is dropped rather than
                         // failing the part.
-                        if (unitOfMeasureList.Contains(pocoDetail.UnitOfMeasureID))
-                            v8subItem.unitOfMeasure = unitOfMeasureList[pocoDetail.UnitOfMeasureID].Name;
+                        if (unitOfMeasureList.Contains(v7part.UnitOfMeasureID))
+                            v8part.unitOfMeasure = unitOfMeasureList[v7part.UnitOfMeasureID].Name;
                     }
 
-                    v8subItem.active = pocoDetail.Active;
+                    v8part.active = v7part.Active;
 
                     //   Notes
-                    v8subItem.notes = pocoDetail.Notes;
+                    v8part.notes = v7part.Notes;
 
                     // The part category is carried over as a tag rather than as its own field.
-                    TagFromv7Guid(pocoDetail.PartCategoryID, tags);
+                    TagFromv7Guid(v7part.PartCategoryID, tags);
 
-                    SetTags(v8subItem, tags);
+                    SetTags(v8part, tags);
 
 
                     if (exportHasCustomFieldData)
                     {
-                        v8subItem.customFields = CustomFieldData(pocoDetail, customFieldFieldIds);
+                        v8part.customFields = CustomFieldData(v7part, customFieldFieldIds);
                     }
 
 
                     // The new ID from this post is needed for the crosswalk, the event log and the
                     // inventory below, so it has to come first.
-                    var response = await util.PostAsync("part", v8subItem);
+                    var response = await util.PostAsync("part", v8part);
                     Int64 v8Id = util.IdFromResponse(response);
 
                     //crosswalk
-                    Addv7v8IdMap(pocoDetail.ID, v8Id);
+                    Addv7v8IdMap(v7part.ID, v8Id);
                     //Export other things
 
                     //File attachments
-                    await ExportAttachments(pocoTypeAndID, progress, util.AyaType.Part);
+                    await ExportAttachments(partTypeAndID, progress, util.AyaType.Part);
 
-                    bool usedWikiAsNotes = false;
+                    bool repost = false;
                     // Later edits are made to the saved object returned by the server, not the one
                     // that was posted, so the update sends back the server's full current copy.
-                    v8subItem = response.ObjectResponse["data"];
+                    v8part = response.ObjectResponse["data"];
 
                     //WIKI
-                    if (WikiPage.HasWiki(pocoDetail.ID))
+                    if (WikiPage.HasWiki(v7part.ID))
                     {
                         //contains html so migrate this to the wiki
-                        v8subItem.wiki = await GetWikiContent(pocoTypeAndID);
+                        v8part.wiki = await GetWikiContent(partTypeAndID);
                         // The flag also covers document links, so the part is only updated when
                         // wiki or docs actually changed it.
-                        usedWikiAsNotes = true;
+                        repost = true;
                     }
 
                     //Docs
                     //Import docs to Part notes as links, appended to any existing notes
-                    string notes2 = await ExportDocs(pocoTypeAndID, pocoDetail.Docs, progress, util.AyaType.Part);
-                    if (!string.IsNullOrEmpty(notes2))
+                    string docNotes = await ExportDocs(partTypeAndID, v7part.Docs, progress, util.AyaType.Part);
+                    if (!string.IsNullOrEmpty(docNotes))
                     {
                         // Doc links go after the existing notes, below a dashed divider line.
-                        v8subItem.notes = v8subItem.notes + "\n" + "-----------------" + "\n" + notes2;
-                        usedWikiAsNotes = true;
+                        v8part.notes = v8part.notes + "\n" + "-----------------" + "\n" + docNotes;
+                        repost = true;
                     }
 
                     //only do this if we either migrated to notes or wiki, otherwise skip it because it's unnecessary
-                    if (usedWikiAsNotes)
+                    if (repost)
                     {
                         // The second write is needed because wiki and doc content can only be
                         // built after the part exists and has an ID.
-                        await util.PutAsync("part", v8subItem);
+                        await util.PutAsync("part", v8part);
                     }
 
                     //Event log
-                    await util.EventLog(util.AyaType.Part, v8Id, await Getv7v8UserIdAlwaysNoFailSubstituteIfNecessary(pocoDetail.Creator), await Getv7v8UserIdAlwaysNoFailSubstituteIfNecessary(pocoDetail.Modifier), pocoDetail.Created, pocoDetail.Modified);
+                    await util.EventLog(util.AyaType.Part, v8Id, await Getv7v8UserIdAlwaysNoFailSubstituteIfNecessary(v7part.Creator), await Getv7v8UserIdAlwaysNoFailSubstituteIfNecessary(v7part.Modifier), v7part.Created, v7part.Modified);
                     //Part inventory
                     if (V7UseInventory)
                     {
@@ -177,7 +177,7 @@ namespace AyaNova.PlugIn.V8
                         {
 
                             dynamic partInventoryItem = new JObject();
-                            partInventoryItem.description = $"v8 migrate temporary initial inventory to allow migration";
+                            partInventoryItem.description = "v8 migrate temporary initial inventory to allow migration";
                             partInventoryItem.partId = v8Id;
                             partInventoryItem.partWarehouseId = warehouseId;
                             // One billion units in each warehouse, so a part in three warehouses
