@@ -22,23 +22,23 @@ namespace AyaNova.PlugIn.V8
 				return mSubstitutePartId;
 
 			//create if not exists
-			dynamic o = new JObject();
-			o.name = MissingDataNamePrefix;
-			o.partNumber = GetUniqueName(MissingDataNamePrefix);
-			o.cost = 0;
-			o.retail = 0;
-			o.uPC = "";
-			o.unitOfMeasure = "each";
-			o.active = false;
-			o.notes = "This part created by v8 migrate plugin so work order item part records with no (or no valid) selected part can be migrated to v8\r\nv7 allowed work order item part entry without a corresponding Part record but v8 does not\r\nThis part stands in for those missing parts from v7\r\n";
+			dynamic part = new JObject();
+			part.name = MissingDataNamePrefix;
+			part.partNumber = GetUniqueName(MissingDataNamePrefix);
+			part.cost = 0;
+			part.retail = 0;
+			part.uPC = "";
+			part.unitOfMeasure = "each";
+			part.active = false;
+			part.notes = "This part created by v8 migrate plugin so work order item part records with no (or no valid) selected part can be migrated to v8\r\nv7 allowed work order item part entry without a corresponding Part record but v8 does not\r\nThis part stands in for those missing parts from v7\r\n";
 
 			List<string> tags = new List<string>();
 
 			AddImportTag(tags);
 
-			SetTags(o, tags);
+			SetTags(part, tags);
 
-			mSubstitutePartId = util.IdFromResponse(await util.PostAsync("part", o.ToString()));
+			mSubstitutePartId = util.IdFromResponse(await util.PostAsync("part", part.ToString()));
 
 			//check if v7 uses inventory and create records if so
 
@@ -50,12 +50,12 @@ namespace AyaNova.PlugIn.V8
 			{
 				foreach (long id in Allv8WarehouseIds)
 				{
-					dynamic oo = new JObject();
-					oo.description = "v8 migrate temporary initial inventory to allow migration";
-					oo.partId = mSubstitutePartId;
-					oo.partWarehouseId = id;
-					oo.quantity = 1000000000m;
-					await util.PostAsync("part-inventory", oo.ToString());
+					dynamic partInventoryItem = new JObject();
+					partInventoryItem.description = "v8 migrate temporary initial inventory to allow migration";
+					partInventoryItem.partId = mSubstitutePartId;
+					partInventoryItem.partWarehouseId = id;
+					partInventoryItem.quantity = 1000000000m;
+					await util.PostAsync("part-inventory", partInventoryItem.ToString());
 				}
 			}
 			return mSubstitutePartId;

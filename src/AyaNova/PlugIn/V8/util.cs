@@ -86,11 +86,11 @@ namespace AyaNova.PlugIn.V8
             // With no password given, the login is reused as the password.
             if (password == null) password = login;
 
-            dynamic oTest = new JObject();
-            oTest.login = login;
-            oTest.password = password;
+            dynamic credentials = new JObject();
+            credentials.login = login;
+            credentials.password = password;
 
-            ApiResponse at = await PostAsync("auth", oTest.ToString());
+            ApiResponse at = await PostAsync("auth", credentials.ToString());
             if (at.HttpResponse.IsSuccessStatusCode)
             {
                 //Get JWT
@@ -175,17 +175,17 @@ namespace AyaNova.PlugIn.V8
         private static async Task<ApiResponse> TryGetAsync(string route)
         {
 
-            var WebRequest = new HttpRequestMessage(HttpMethod.Get, ApiBaseUrl + route);
+            var request = new HttpRequestMessage(HttpMethod.Get, ApiBaseUrl + route);
             // Every request carries the import-mode header. The bearer token is added only once
             // JWT is set, so the auth call goes out without it.
-            WebRequest.Headers.Add("X-AY-Import-Mode", "1");
+            request.Headers.Add("X-AY-Import-Mode", "1");
             if (!string.IsNullOrWhiteSpace(JWT))
-                WebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
             HttpResponseMessage response;
 
             try
             {
-                response = await client.SendAsync(WebRequest);
+                response = await client.SendAsync(request);
             }
             catch (HttpRequestException hre)//server unreachable or something
             {
@@ -282,18 +282,18 @@ namespace AyaNova.PlugIn.V8
         /// <returns></returns>
         private static async Task<ApiResponse> TryPostAsync(string route, string postJson = null)
         {
-            var WebRequest = new HttpRequestMessage(HttpMethod.Post, ApiBaseUrl + route);
-            WebRequest.Headers.Add("X-AY-Import-Mode", "1");
+            var request = new HttpRequestMessage(HttpMethod.Post, ApiBaseUrl + route);
+            request.Headers.Add("X-AY-Import-Mode", "1");
             if (!string.IsNullOrWhiteSpace(JWT))
-                WebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
             if (!string.IsNullOrWhiteSpace(postJson))
-                WebRequest.Content = new StringContent(postJson, Encoding.UTF8, "application/json");
+                request.Content = new StringContent(postJson, Encoding.UTF8, "application/json");
 
             HttpResponseMessage response;
 
             try
             {
-                response = await client.SendAsync(WebRequest);
+                response = await client.SendAsync(request);
             }
             catch (HttpRequestException hre)//server unreachable or something
             {
@@ -389,18 +389,18 @@ namespace AyaNova.PlugIn.V8
         /// <returns></returns>
         public static async Task<ApiResponse> TryPutAsync(string route, string putJson = null)
         {
-            var WebRequest = new HttpRequestMessage(HttpMethod.Put, ApiBaseUrl + route);
-            WebRequest.Headers.Add("X-AY-Import-Mode", "1");
+            var request = new HttpRequestMessage(HttpMethod.Put, ApiBaseUrl + route);
+            request.Headers.Add("X-AY-Import-Mode", "1");
             if (!string.IsNullOrWhiteSpace(JWT))
-                WebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
             if (!string.IsNullOrWhiteSpace(putJson))
-                WebRequest.Content = new StringContent(putJson, Encoding.UTF8, "application/json");
+                request.Content = new StringContent(putJson, Encoding.UTF8, "application/json");
 
             HttpResponseMessage response;
 
             try
             {
-                response = await client.SendAsync(WebRequest);
+                response = await client.SendAsync(request);
             }
             catch (HttpRequestException hre)//server unreachable or something
             {
@@ -445,17 +445,17 @@ namespace AyaNova.PlugIn.V8
         /// <returns></returns>
         private static async Task<ApiResponse> TryPostFormDataAsync(string route, MultipartFormDataContent formContent)
         {
-            var WebRequest = new HttpRequestMessage(HttpMethod.Post, ApiBaseUrl + route);
-            WebRequest.Headers.Add("X-AY-Import-Mode", "1");
+            var request = new HttpRequestMessage(HttpMethod.Post, ApiBaseUrl + route);
+            request.Headers.Add("X-AY-Import-Mode", "1");
             if (!string.IsNullOrWhiteSpace(JWT))
-                WebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", JWT);
 
-            WebRequest.Content = formContent;
+            request.Content = formContent;
             HttpResponseMessage response;
 
             try
             {
-                response = await client.SendAsync(WebRequest);
+                response = await client.SendAsync(request);
             }
             catch (HttpRequestException hre)//server unreachable or something
             {
@@ -487,16 +487,16 @@ namespace AyaNova.PlugIn.V8
                         long RavenCreatorId, long RavenModifierId,
                         string sCreated, string sModified)
         {
-            dynamic oStL = new JObject();
-            oStL.ayaType = (int)RavenType;
-            oStL.ayId = RavenId;
-            oStL.creator = RavenCreatorId;
-            oStL.modifier = RavenModifierId;
+            dynamic entry = new JObject();
+            entry.ayaType = (int)RavenType;
+            entry.ayId = RavenId;
+            entry.creator = RavenCreatorId;
+            entry.modifier = RavenModifierId;
             // Missing or unparseable creation and modification dates become the current time, so
             // the event log always gets a date.
-            oStL.created = DateToV8(sCreated, true);
-            oStL.modified = DateToV8(sModified, true);
-            await PostAsync("event-log/v7", oStL.ToString());
+            entry.created = DateToV8(sCreated, true);
+            entry.modified = DateToV8(sModified, true);
+            await PostAsync("event-log/v7", entry.ToString());
         }
         public static JObject Parse(string jsonString)
         {
@@ -893,14 +893,14 @@ namespace AyaNova.PlugIn.V8
             // value below 100000. This bound keeps the rounded value well inside Int32. The
             // negated less-than test also rejects NaN, because every comparison with NaN is false.
             if (p.Length < 2 ||
-                !double.TryParse(p[0], System.Globalization.NumberStyles.Float, Inv, out var doubleValuei) ||
-                !double.TryParse(p[1], System.Globalization.NumberStyles.Float, Inv, out var doubleValuej) ||
-                !(Math.Abs(doubleValuei) < 100000.0) ||
-                !(Math.Abs(doubleValuej) < 100000.0))
+                !double.TryParse(p[0], System.Globalization.NumberStyles.Float, Inv, out var x) ||
+                !double.TryParse(p[1], System.Globalization.NumberStyles.Float, Inv, out var y) ||
+                !(Math.Abs(x) < 100000.0) ||
+                !(Math.Abs(y) < 100000.0))
                 return null;
 
             // Math.Round uses banker's rounding by default, so 2.5 becomes 2 and 3.5 becomes 4.
-            return new Tuple<int, int>(Convert.ToInt32(Math.Round(doubleValuei)), Convert.ToInt32(Math.Round(doubleValuej)));
+            return new Tuple<int, int>(Convert.ToInt32(Math.Round(x)), Convert.ToInt32(Math.Round(y)));
         }
 
         #endregion
