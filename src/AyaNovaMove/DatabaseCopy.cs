@@ -226,13 +226,13 @@ namespace AyaNovaMove
                     System.Collections.Generic.List<string> moves = new System.Collections.Generic.List<string>();
                     using (SqlDataReader files = Sql(cn, "RESTORE FILELISTONLY FROM DISK = @f", backupFile).ExecuteReader())
                     {
-                        int files1 = 0;
+                        int fileNumber = 0;
                         while (files.Read())
                         {
                             string logical = (string)files["LogicalName"];
                             bool isLog = string.Equals((string)files["Type"], "L", StringComparison.OrdinalIgnoreCase);
                             string to = Path.Combine(dataFolder,
-                                copyName + (files1++ == 0 ? "" : "_" + files1) + (isLog ? "_log.ldf" : ".mdf"));
+                                copyName + (fileNumber++ == 0 ? "" : "_" + fileNumber) + (isLog ? "_log.ldf" : ".mdf"));
                             // Single quotes are doubled because these names are written into the
                             // RESTORE text as literals rather than passed as parameters.
                             moves.Add("MOVE N'" + logical.Replace("'", "''") + "' TO N'" + to.Replace("'", "''") + "'");

@@ -142,7 +142,7 @@ namespace AyaNovaMove
             // Only the bound object's name matters here. The property it binds is not checked.
             HashSet<string> bound = new HashSet<string>(Bindings.Select(b => b[0]), StringComparer.Ordinal);
             // A control can appear more than once in the parent list, but it is printed only once.
-            HashSet<string> done2 = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> printed = new HashSet<string>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, string> h in holds)
             {
                 string name = h.Value;
@@ -151,7 +151,7 @@ namespace AyaNovaMove
                 // left out. Their children are printed in their place, and their positions still
                 // count through rect.
                 if (!t.StartsWith("XR", StringComparison.Ordinal) || t == "XRTable" || t == "XRTableRow" || t == "XRPanel" || t == "XRLine"
-                    || t == "XRShape" || t == "XRControlStyle" || !done2.Add(name)) continue;
+                    || t == "XRShape" || t == "XRControlStyle" || !printed.Add(name)) continue;
                 Part p = part(name);
                 // The name is matched as a whole word in all the scripts together, so label1 does
                 // not match label10. Regex.Escape keeps any special characters in the name
@@ -567,7 +567,7 @@ namespace AyaNovaMove
                     case 'f': r.Append('\f'); break;
                     case 'v': r.Append('\v'); break;
                     case 'u': case 'x':
-                        int n = e == 'u' ? 4 : 4, v = 0, cnt = 0;
+                        int n = 4, v = 0, cnt = 0;
                         for (; cnt < n && i + 1 < s.Length && Uri.IsHexDigit(s[i + 1]); i++, cnt++) v = v * 16 + Convert.ToInt32(s[i + 1].ToString(), 16);
                         if (cnt == 0) { r.Append('\\').Append(e); continue; }
                         r.Append((char)v);
@@ -675,10 +675,9 @@ namespace AyaNovaMove
             // ---- the bands and the controls: their types, their parents, page breaks and levels ----
 
             // an object is a child of the Body with a Name child
-            List<XmlElement> all2 = doc.GetElementsByTagName("*").Cast<XmlElement>().ToList();
             // The objects are the direct children of the SOAP Body that have a Name child. Those
             // with an empty Name are skipped below.
-            List<XmlElement> objects = all2.Where(e => e.ParentNode is XmlElement p && p.LocalName == "Body" && e.ChildNodes.OfType<XmlElement>().Any(c => c.LocalName == "Name")).ToList();
+            List<XmlElement> objects = all.Where(e => e.ParentNode is XmlElement p && p.LocalName == "Body" && e.ChildNodes.OfType<XmlElement>().Any(c => c.LocalName == "Name")).ToList();
             Dictionary<string, string> nameById = new Dictionary<string, string>(StringComparer.Ordinal);
             Dictionary<string, string> typeById = new Dictionary<string, string>(StringComparer.Ordinal);
             Dictionary<string, string> pageBreakById = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -746,7 +745,7 @@ namespace AyaNovaMove
             }
 
             int anonymous = 0;
-            foreach (XmlElement e in all2)
+            foreach (XmlElement e in all)
             {
                 // Only base64 arrays are looked at, and an array that isn't valid base64 is
                 // skipped.
@@ -757,7 +756,6 @@ namespace AyaNovaMove
                 Image image = FindImage(data, true);
                 if (image == null) continue;
                 string reference = e.GetAttribute("id"), name;
-                Image imageRecord = image;
                 // A picture is named through a Data element that points to it, then through the
                 // object that holds that Data, then the image property pointing at that holder. If
                 // that fails, an image property pointing straight at the array is used, and
@@ -767,7 +765,7 @@ namespace AyaNovaMove
                     if (!images.TryGetValue(reference, out name))
                         name = "picture " + (++anonymous);
                 }
-                imageRecord.Name = name;
+                image.Name = name;
                 Images.Add(image);
             }
 

@@ -473,15 +473,15 @@ namespace AyaNovaMove
             {
                 foreach (var b in children[parent])
                 {
-                    var do_ = new List<string> { BandKind(b.Type) + (b.Level == null ? "" : ", level " + Cell(b.Level)) };
+                    var desc = new List<string> { BandKind(b.Type) + (b.Level == null ? "" : ", level " + Cell(b.Level)) };
                     var dm = layout.DataMembers.FirstOrDefault(d => d[0] == b.Name);
-                    if (dm != null) do_.Add("repeats over " + Cell(dm[1]));
-                    if (b.GroupFields != null) do_.Add("grouped by " + Cell(b.GroupFields));
-                    if (b.PageBreak != null) do_.Add(b.PageBreak == "BeforeBand" ? "starts a new page" : b.PageBreak == "AfterBand" ? "new page after it" : "page break " + Cell(b.PageBreak));
-                    if (b.Hidden) do_.Add("hidden: prints nothing (unless a script shows it)");
+                    if (dm != null) desc.Add("repeats over " + Cell(dm[1]));
+                    if (b.GroupFields != null) desc.Add("grouped by " + Cell(b.GroupFields));
+                    if (b.PageBreak != null) desc.Add(b.PageBreak == "BeforeBand" ? "starts a new page" : b.PageBreak == "AfterBand" ? "new page after it" : "page break " + Cell(b.PageBreak));
+                    if (b.Hidden) desc.Add("hidden: prints nothing (unless a script shows it)");
                     List<string> ts;
-                    if (totals.TryGetValue(b.Name, out ts)) do_.Add("totals: " + Cell(string.Join(", ", ts)));
-                    sb.AppendLine(new string(' ', depth * 2) + "- `" + Cell(b.Name) + "`: " + string.Join("; ", do_));
+                    if (totals.TryGetValue(b.Name, out ts)) desc.Add("totals: " + Cell(string.Join(", ", ts)));
+                    sb.AppendLine(new string(' ', depth * 2) + "- `" + Cell(b.Name) + "`: " + string.Join("; ", desc));
                     // The depth cap of 20 stops the recursion from looping forever if the parent
                     // links form a cycle.
                     if (depth < 20) write(b.Name, depth + 1);
@@ -580,8 +580,8 @@ namespace AyaNovaMove
                     else { rows[rows.Count - 1].Add(p); th = Math.Min(th, ph); }
                 }
                 var kind = BandKind(b.Type);
-                var nl = kind.IndexOf(" (", StringComparison.Ordinal);
-                sb.AppendLine("### `" + Cell(b.Name) + "`: " + (nl > 0 ? kind.Substring(0, nl) : kind)
+                var paren = kind.IndexOf(" (", StringComparison.Ordinal);
+                sb.AppendLine("### `" + Cell(b.Name) + "`: " + (paren > 0 ? kind.Substring(0, paren) : kind)
                     + (b.Parent == null ? "" : ", in `" + Cell(b.Parent) + "`") + (b.Hidden ? " (hidden: prints nothing)" : ""));
                 sb.AppendLine();
                 sb.AppendLine("| Line | Left | Top | Width | Prints | Control |");

@@ -87,7 +87,7 @@ namespace AyaNovaMoveLauncher
             // same version at once from extracting into the same folder.
             string staging = dir + ".unpacking-" + Process.GetCurrentProcess().Id;
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
-            using (ZipArchive zip2 = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read)) zip2.ExtractToDirectory(staging);
+            using (ZipArchive archive = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read)) archive.ExtractToDirectory(staging);
             // The marker is written last inside staging, so a version folder holding unpacked.txt
             // was fully extracted; a folder without it is treated as incomplete.
             File.WriteAllText(Path.Combine(staging, "unpacked.txt"), "Unpacked by AyaNovaMove.exe " + DateTime.Now.ToString("s") + "\r\n", Encoding.UTF8);

@@ -44,7 +44,7 @@ namespace AyaNovaMove.UI
 			nextHeading.Font = Theme.Bold;
 			nextHeading.Margin = new Padding(0, 0, 0, 4);
 			var nextText = AddText("Log in to AyaNova 8 and check your files, then start working in AyaNova 8.");
-			var nextText2 = AddText("Your AyaNova 7 is unchanged. Keep it until you're happy with AyaNova 8; anything entered in it from now on stays in AyaNova 7 only.");
+			var keepV7Text = AddText("Your AyaNova 7 is unchanged. Keep it until you're happy with AyaNova 8; anything entered in it from now on stays in AyaNova 7 only.");
 			_reports = AddText("");
 			_reports.Visible = false;
 			_copy = AddNotice();
@@ -61,7 +61,7 @@ namespace AyaNovaMove.UI
 			var open = MakeButton("Open AyaNova 8 in my browser");
 			open.Click += (s, e) => PageHelp.OpenBrowser(this, Window.State);
 			FooterButtons.Add(open);
-			Order = new Control[] { _ok, _seeList, nextHeading, nextText, nextText2, _reports, _copy, _folder, _support };
+			Order = new Control[] { _ok, _seeList, nextHeading, nextText, keepV7Text, _reports, _copy, _folder, _support };
 			KeepOrder();
 			SetButtons("");
 		}

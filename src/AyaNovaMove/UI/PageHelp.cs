@@ -34,8 +34,8 @@ namespace AyaNovaMove.UI
             try { text = File.ReadAllText(report.NotMovedFile); }
             catch (Exception ex) { MessageBox.Show(owner, ex.Message, "AyaNova move"); return; }
 
-            using (var report2 = new ReportWindow("What wasn't moved", text, Path.GetFileName(report.NotMovedFile)))
-                report2.ShowDialog(owner);
+            using (var box = new ReportWindow("What wasn't moved", text, Path.GetFileName(report.NotMovedFile)))
+                box.ShowDialog(owner);
         }
 
         /// <summary>The "Asked for help by AyaNova support? …" link; clicking it emails the support file.</summary>
