@@ -12,7 +12,7 @@ namespace AyaNovaMove
         /// <summary>The database id of the server being moved to, for labelling its queues.</summary>
         public static string ServerDbId { get; internal set; }
 
-        const string LogName = "AyaNova move log.txt";
+        internal const string LogName = "AyaNova move log.txt";
 
         /// <summary>The export half of the move over a prepared working copy: retire other servers' queues here, record in the file queue's header what every later pass of it must enter, and hand back the file queue (none when the export failed or queued no files).</summary>
         internal static V8 MoveRecords(string server, WorkingCopy working, bool linkedFiles, bool webLinks, bool partNumberCombined, TargetKind target, Action<V8> started, out FileQueueStore store)

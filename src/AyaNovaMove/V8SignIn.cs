@@ -56,7 +56,7 @@ namespace AyaNovaMove {
                 throw new MoveException(address + " isn't a web address. Type it as it shows in your web browser, for example https://yourcompany.hosted.example");
             }
             // The API address, on the scheme and port the address names.
-            var apiBase = parsed.Scheme + "://" + parsed.Host + ":" + parsed.Port + "/api/v8/";
+            var apiBase = parsed.Scheme + "://" + parsed.Host + ":" + parsed.Port + "/" + V8.util.API_BASE_ROUTE;
 
             // The root address: the same form, but dropping a port the scheme already implies.
             string root;
@@ -79,7 +79,7 @@ namespace AyaNovaMove {
             var move = new V8SignIn { Server = address, Host = parsed.Host };
             // This is sent without a JWT, so the server has to answer it before anyone signs in.
             // If it doesn't answer with OK and data, both flags are treated as unset.
-            var hello = Send(HttpMethod.Get, "notify/hello", null);
+            var hello = Send(HttpMethod.Get, V8.util.TEST_ROUTE, null);
             var d = hello.Data;
             if (hello.Status == HttpStatusCode.OK && d != null) {
                 if (d.Value<bool?>("lcr") == true) {

@@ -82,7 +82,7 @@ namespace AyaNovaMove.UI
 				var files = store.Data.Files;
 				// Every file not of the wiki kind counts as a linked document, e.g. 12 files with
 				// 3 wiki gives 3 wiki files and 9 linked documents.
-				int wiki = files.Count(f => f.Kind == "Wiki file"), docs = files.Count - wiki;
+				int wiki = files.Count(f => f.Kind == V8.WikiFileKind), docs = files.Count - wiki;
 				// The breakdown is shown only when both kinds are present; with one kind the total
 				// alone says it.
 				string where = wiki > 0 && docs > 0 ? ": " + Count(wiki, "wiki file", "wiki files") + " and " + Count(docs, "linked document", "linked documents") : "";

@@ -159,7 +159,7 @@ namespace AyaNovaMove.UI
 					if (signIn == null)
 					{
 						signIn = V8SignIn.Reach(store.Data.Server);
-						step = signIn.SignIn("superuser", password);
+						step = signIn.SignIn(V8SignIn.DefaultLogin, password);
 					}
 					else
 					{

@@ -71,7 +71,7 @@ namespace AyaNovaMove.UI
 			var st = Window.State;
 			// Not-moved entries of the two file kinds are counted as files, the rest as records or
 			// lines: 7 entries with 2 files gives 5 and 2.
-			int notMoved = st.Export == null ? 0 : st.Export.NotMoved.Count(n => n.Kind != "Wiki file" && n.Kind != "Linked document");
+			int notMoved = st.Export == null ? 0 : st.Export.NotMoved.Count(n => n.Kind != V8.WikiFileKind && n.Kind != V8.LinkedDocumentKind);
 			int refused = (st.Export == null ? 0 : st.Export.NotMoved.Count()) - notMoved;
 			string where = st.SignIn == null ? "" : " at " + st.SignIn.Host;
 			string result = notMoved == 0 && refused == 0 ? "Everything was moved."
@@ -84,8 +84,8 @@ namespace AyaNovaMove.UI
 				// only files are reported and the earlier record list is pointed to when its file
 				// exists.
 				result = refused == 0 ? "All the waiting files were moved." : PageHelp.Count(refused, "file", "files") + " couldn't be moved.";
-				if (File.Exists(Path.Combine(_workFolder, "AyaNova move - not moved.txt")))
-					result += " What wasn't moved among the records is in \"AyaNova move - not moved.txt\" in the folder below.";
+				if (File.Exists(Path.Combine(_workFolder, MoveReport.NotMovedName)))
+					result += " What wasn't moved among the records is in \"" + MoveReport.NotMovedName + "\" in the folder below.";
 			}
 			_ok.Set(NoticeKind.Ok, "Your AyaNova 7 records and files are in AyaNova 8" + where + ".", result);
 			_seeList.Visible = notMoved + refused > 0;

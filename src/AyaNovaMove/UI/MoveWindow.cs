@@ -110,7 +110,7 @@ namespace AyaNovaMove.UI
                         // Discard messages are appended to the log in the work folder, stamped
                         // with a sortable local time; a failed write is ignored so closing never
                         // stops on it.
-                        try { System.IO.File.AppendAllText(System.IO.Path.Combine(copy.WorkFolder, "AyaNova move log.txt"), DateTime.Now.ToString("s") + "\t" + s + "\r\n"); } catch { }
+                        try { System.IO.File.AppendAllText(System.IO.Path.Combine(copy.WorkFolder, MoveToV8.LogName), DateTime.Now.ToString("s") + "\t" + s + "\r\n"); } catch { }
                     });
                 }, 120000);
             }

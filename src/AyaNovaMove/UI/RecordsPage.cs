@@ -173,13 +173,13 @@ namespace AyaNovaMove.UI
                 // Scan records are matched on their label, which is the plural display name, so a
                 // kind the scan didn't count gets no total and its box shows nothing until records
                 // arrive.
-                Scan.Count c = scan == null ? null : System.Linq.Enumerable.FirstOrDefault(scan.Records, x => x.Label == kv.Value);
+                Scan.Count c = scan == null ? null : scan.Records.FirstOrDefault(x => x.Label == kv.Value);
                 if (c != null) _totals[kv.Key] = c.Value;
             }
             _lineTotal = scan == null ? 0 : scan.WorkOrderItems + scan.WorkOrderLines;
             // The grand total that the bar and the time left are judged against: every counted
             // kind plus work order items and lines.
-            _total = System.Linq.Enumerable.Sum(_totals.Values) + _lineTotal;
+            _total = _totals.Values.Sum() + _lineTotal;
             _started = DateTime.Now;
             _sinceFirstRecord = null;
             _running = true;
@@ -318,8 +318,8 @@ namespace AyaNovaMove.UI
             // Item and line counts are summed across every kind, other than the counted ones above,
             // whose name ends in " item" or " line", then capped together at the line total,
             // because the scan gives only those two figures for work orders.
-            long lineMade = System.Linq.Enumerable.Sum(
-                counts.Where(c => !Counted.ContainsKey(c.Key) && (c.Key.EndsWith(" item") || c.Key.EndsWith(" line"))), c => (long)c.Value);
+            long lineMade = counts.Where(c => !Counted.ContainsKey(c.Key) && (c.Key.EndsWith(" item") || c.Key.EndsWith(" line")))
+                .Sum(c => (long)c.Value);
             made += Math.Min(lineMade, _lineTotal);
 
             // Tenths of a percent: the bar runs 0 to 1000, so 377,170 made of 567,457 shows as
@@ -378,7 +378,7 @@ namespace AyaNovaMove.UI
                 }
                 else
                 {
-                    long wanted = kinds.Sum(k => (long)(_totals.ContainsKey(k) ? _totals[k] : 0));
+                    long wanted = kinds.Sum(k => _totals.ContainsKey(k) ? _totals[k] : 0);
                     _rowState[i].Text = kinds.Any(k => _totals.ContainsKey(k)) ? wanted.ToString("N0") : "";
                     _rowState[i].ForeColor = Theme.TextSoft;
                 }

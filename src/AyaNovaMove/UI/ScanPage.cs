@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using AyaNova.PlugIn.V8;
 
 namespace AyaNovaMove.UI
 {
@@ -211,7 +212,7 @@ namespace AyaNovaMove.UI
             _retry.Parent.Visible = false;
             _bar.Visible = true;
             _status.Set(NoticeKind.Plain, "Making a working copy of your AyaNova 7 database",
-                new[] { "Starting..." });
+                "Starting...");
             SetButtons(NextText, false, false);
 
             MoveState state = Window.State;
@@ -251,10 +252,7 @@ namespace AyaNovaMove.UI
                 if (IsDisposed) return;
                 _bar.Visible = false;
                 _status.Set(NoticeKind.Warning, "The copy couldn't be made",
-                    new[]
-                    {
-                        PlainMessage(ex)
-                    });
+                    PlainMessage(ex));
                 _retry.Parent.Visible = true;
                 // After a failure Next stays off but Back is allowed, so the user can go back and
                 // pick another database.
@@ -290,7 +288,7 @@ namespace AyaNovaMove.UI
                 // overwrite the result or error shown after the run ended.
                 if (_working)
                     _status.Set(NoticeKind.Plain, "Making a working copy of your AyaNova 7 database",
-                        new[] { text });
+                        text);
             }));
         }
 
@@ -441,7 +439,7 @@ namespace AyaNovaMove.UI
             int big = scan.WikiFilesTooLarge.Count + (linked ? scan.AssignedDocsTooLarge.Count : 0);
             if (big > 0)
                 remarks.Add(big.ToString("N0") + " files are larger than "
-                    + Scan.Size(26214400L)
+                    + Scan.Size(V8.HostedFileLimit)
                     + ", the most a hosted AyaNova server accepts in one file.");
             if (remarks.Count > 0)
                 _attention.Set(NoticeKind.Warning, null, remarks.ToArray());
