@@ -68,20 +68,20 @@ namespace AyaNova.PlugIn.V8
             //REGIONAL WIKIS
             //NOTE that v7 doesn't have user links in regional wiki, but it has one page per region, each will attach to the
             //generic "user" object type
-            RegionList RegionIDList = RegionList.GetList(string.Empty);
+            RegionList regions = RegionList.GetList(string.Empty);
             progress.SubOp("Regional WIKI checks");
-            foreach (RegionList.RegionListInfo rr in RegionIDList)
+            foreach (RegionList.RegionListInfo region in regions)
             {
                 if (!progress.KeepGoing) return;
                 // The region's ID is used as the wiki owner ID, the same one the holding user is
                 // mapped to below.
-                if (WikiPage.HasWiki(rr.LT_Region_Label_Name.Value))
+                if (WikiPage.HasWiki(region.LT_Region_Label_Name.Value))
                 {
                     //Add this one
-                    progress.SubOp("Region " + rr.LT_Region_Label_Name.Display + " WIKI exists, migrating to special User account");
+                    progress.SubOp("Region " + region.LT_Region_Label_Name.Display + " WIKI exists, migrating to special User account");
                     //create the user to record the wiki
                     dynamic postdata = new JObject();
-                    postdata.name = "zV8Migrate REGION_WIKI_REPOSITORY_" + rr.LT_Region_Label_Name.Display;
+                    postdata.name = "zV8Migrate REGION_WIKI_REPOSITORY_" + region.LT_Region_Label_Name.Display;
                     postdata.active = false;
                     postdata.userType = 2;
                     postdata.roles = 0;
@@ -91,9 +91,9 @@ namespace AyaNova.PlugIn.V8
                     var response = await util.PostAsync("user", postdata);
                     long newID = util.IdFromResponse(response);
                     //keep track to re-associate old Region GUID to new entity
-                    Addv7v8IdMap(rr.LT_Region_Label_Name.Value, newID);
+                    Addv7v8IdMap(region.LT_Region_Label_Name.Value, newID);
                     //grab all attachments for the wiki and associate it with the WIKI
-                    TypeAndID ttr = new TypeAndID(RootObjectTypes.Region, rr.LT_Region_Label_Name.Value);
+                    TypeAndID ttr = new TypeAndID(RootObjectTypes.Region, region.LT_Region_Label_Name.Value);
                     await ExportAttachments(ttr, progress, util.AyaType.User);
                     dynamic jwiki = response.ObjectResponse["data"];
                     jwiki.wiki = await GetWikiContent(ttr);
