@@ -137,7 +137,6 @@ namespace AyaNovaMove
             if (elsewhere != null) throw new MoveException(elsewhere);
 
             // Both files land in the work folder for the copied database.
-            const string dbopt = "Dialect=3;";
             string backupFile = Path.Combine(workFolder, "AYANOVA.FBK");
             string workingFile = Path.Combine(workFolder, "AYANOVA.FDB");
 
@@ -169,8 +168,7 @@ namespace AyaNovaMove
             FbRestore restore = new FbRestore();
             // ServerType=1 runs the restore through the embedded engine in this process, so the
             // file is created directly in the work folder.
-            restore.ConnectionString = "ServerType=1;User=SYSDBA;Password=masterkey;" + dbopt +
-                                       "DataBase=" + workingFile;
+            restore.ConnectionString = "ServerType=1;User=SYSDBA;Password=masterkey;Dialect=3;DataBase=" + workingFile;
             restore.Options = FbRestoreFlags.Create;
             restore.Verbose = true;
             restore.BackupFiles.Add(new FbBackupFile(backupFile, null));
