@@ -642,7 +642,7 @@ namespace AyaNovaMove
                     // the same (object, property, data member, format) order as the code format.
                     b[binding.Groups[2].Value == "PropertyName" ? 1 : binding.Groups[2].Value == "DataMember" ? 2 : 3] = value(e);
                 }
-                else if (what == "DataMember") { string text2 = value(e); if (text2.Length > 0) DataMembers.Add(new[] { nameOf(e), text2 }); }
+                else if (what == "DataMember") { string member = value(e); if (member.Length > 0) DataMembers.Add(new[] { nameOf(e), member }); }
                 else if (what.StartsWith("EventsScript_X_On", StringComparison.Ordinal))
                 {
                     string script = value(e);
